@@ -15,7 +15,7 @@ namespace Installer.InstallTools
 	/// Configures the local web server for the installer through Microsoft.Web.Administration;
 	/// failures are logged and reported as false rather than thrown.
 	/// </summary>
-	public class IISManager
+	public class IISManager : I_IISManager
 	{
 		const string FileAlreadyExistsErrorCode = "0x800700B7";
 		const string VirDirSchemaName = "IIsWebVirtualDir";
@@ -216,7 +216,7 @@ namespace Installer.InstallTools
 		{
 			if (string.IsNullOrWhiteSpace(nameDirectory))
 			{
-				GlobalLog.Log(GlobalLog.LogLevel.ERROR, "SetVirtualDirectoryExecutePermissions was passed an empty directory name.");
+				GlobalLog.Log(GlobalLog.LogLevel.ERROR, "DeleteVirtualDirectory was passed an empty directory name.");
 				return false;
 			}
 
@@ -418,7 +418,7 @@ namespace Installer.InstallTools
 
 			if (string.IsNullOrWhiteSpace(certHash))
 			{
-				GlobalLog.Log(GlobalLog.LogLevel.ERROR, "AddSSLCertificate was passed an certHash.");
+				GlobalLog.Log(GlobalLog.LogLevel.ERROR, "AddSSLCertificate was passed an empty certHash.");
 				return false;
 			}
 
