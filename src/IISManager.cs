@@ -54,8 +54,8 @@ namespace Installer.InstallTools
 					if (!string.IsNullOrWhiteSpace(defaultDoc))
 					{
 						// Captured before the temporary pool is assigned so the application can be
-						// put back on it afterwards; empty means the application had no explicit
-						// pool.
+						// put back on it afterwards; empty means the application had no pool, and
+						// it is put back to none.
 						var originalAppPool = serverManager.Sites["Default Web Site"].Applications["/" + nameDirectory].ApplicationPoolName;
 
 						// A fresh GUID name cannot clash with an existing pool, so the pool
@@ -100,10 +100,7 @@ namespace Installer.InstallTools
 						}
 
 						// Return application pool setting back to original
-						if (!string.IsNullOrWhiteSpace(originalAppPool))
-						{
-							serverManager.Sites["Default Web Site"].Applications["/" + nameDirectory].ApplicationPoolName = originalAppPool;
-						}
+						serverManager.Sites["Default Web Site"].Applications["/" + nameDirectory].ApplicationPoolName = originalAppPool;
 
 						// The restored pool name must be committed before the temporary pool is
 						// deleted, or the application would be left pointing at a pool that no
@@ -310,7 +307,7 @@ namespace Installer.InstallTools
 				// protocol.
 				subKey.SetValue("http", 1);
 				subKey.SetValue("https", 1);
-
+				subKey.Close();
 
 			}
 			catch (Exception ex)
@@ -422,9 +419,10 @@ namespace Installer.InstallTools
 				return false;
 			}
 
+			ServerManager siteManager = null;
 			try
 			{
-				var siteManager = new ServerManager();
+				siteManager = new ServerManager();
 				var site = siteManager.Sites[siteName];
 				var bindingInfo = $"{ipAddress}:{tcpPort}:{hostHeader}";
 				// The binding must already exist, usually from AddSiteBinding with the same ip,
@@ -464,6 +462,10 @@ namespace Installer.InstallTools
 				GlobalLog.LogError(ex, "AddSSLCertificate encountered a problem adding cert to site '{0}'", siteName);
 				return false;
 			}
+			finally
+			{
+				siteManager?.Dispose();
+			}
 
 
 			return true;
@@ -489,9 +491,19 @@ namespace Installer.InstallTools
 				var request = WebRequest.CreateHttp(webPagePath);
 				request.Method = "HEAD";
 				// The HEAD request is sent without waiting for the response, so the call returns
-				// at once; it exists only to make the server load the page, and failures to send
-				// are logged and ignored.
-				request.BeginGetResponse(null, null);
+				// at once; it exists only to make the server load the page. The response is closed
+				// when it comes, and failures to send or to answer are logged and ignored.
+				request.BeginGetResponse(result =>
+				{
+					try
+					{
+						request.EndGetResponse(result).Close();
+					}
+					catch (Exception ex)
+					{
+						GlobalLog.LogError(ex, "TouchWebPage encountered a problem getting the response from '{0}'", webPagePath);
+					}
+				}, null);
 			}
 			catch (Exception ex)
 			{

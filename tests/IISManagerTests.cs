@@ -67,6 +67,14 @@ namespace Installer.InstallTools.Tests
 			Assert.Equal("DefaultAppPool", (string)application.Attribute("applicationPool"));
 			Assert.Equal(new[] { "index.html", "default.htm" }, DefaultDocuments());
 			Assert.Equal(new[] { "DefaultAppPool" }, Pools());
+
+			// With no default pool, the application is put back to none, not left on the deleted temporary pool.
+			var document = XDocument.Load(config);
+			document.Descendants("applicationDefaults").Single().Attribute("applicationPool").Remove();
+			document.Save(config);
+			Assert.True(iis.CreateVirtualDirectory("blog", "/tmp/blog", "index.html"));
+			Assert.Null(Application("/blog").Attribute("applicationPool"));
+			Assert.Equal(new[] { "DefaultAppPool" }, Pools());
 		}
 
 		[Fact]
