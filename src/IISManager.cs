@@ -400,7 +400,7 @@ namespace Installer.InstallTools
 			// Embedded quotes are escaped because the path is placed inside a quoted argument;
 			// null becomes an empty path.
 			var safeAppPath = (appPath ?? string.Empty).Replace("\"", "\\\"");
-			var results = winUtil.RunExecutable(cmd, $"set config \"{safeAppPath}\" -section:system.webServer/staticContent /clientCache.cacheControlMode:\"{"UseExpires"}\"");
+			var results = winUtil.RunExecutable(cmd, $"set config \"{safeAppPath}\" -section:system.webServer/staticContent /clientCache.cacheControlMode:\"UseExpires\"");
 			results += winUtil.RunExecutable(cmd, $"set config \"{safeAppPath}\" -section:system.webServer/staticContent /clientCache.httpExpires:\"{expiresTime}\"");
 			return results;
 		}
