@@ -257,8 +257,6 @@ namespace Installer.InstallTools
 				{
 					// A missing pool returns null from the indexer and is logged rather than
 					// treated as a failure.
-					var apppool = serverManager.ApplicationPools[appPoolName];
-					
 					if (serverManager.ApplicationPools[appPoolName] != null)
 					{
 						serverManager.ApplicationPools.Remove(serverManager.ApplicationPools[appPoolName]);
