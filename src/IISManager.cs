@@ -61,8 +61,8 @@ namespace Installer.InstallTools
 						// A fresh GUID name cannot clash with an existing pool, so the pool
 						// created here is always one this method owns and may delete.
 						var appPoolName = System.Guid.NewGuid().ToString();
-						var appCreateResult = serverManager.ApplicationPools.Add(appPoolName);
-						appCreateResult.ManagedRuntimeVersion = "v4.0";
+						var appPool = serverManager.ApplicationPools.Add(appPoolName);
+						appPool.ManagedRuntimeVersion = "v4.0";
 						serverManager.Sites["Default Web Site"].Applications["/" + nameDirectory].ApplicationPoolName = appPoolName;
 						serverManager.CommitChanges();
 
